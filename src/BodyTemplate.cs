@@ -105,7 +105,7 @@ internal sealed class BodyTemplate
                 : !Under(t, "PhysicalUpperbody") ? (BodyFrame?)null
                 : Under(t, "Head") ? BodyFrame.Head
                 : Under(t, "PlayerUpperChest") || t.name == "MiddleChest" ? BodyFrame.Chest
-                : t.name == "PlayerPelvis" ? BodyFrame.Hip
+                : t.name == "PlayerPelvis" ? BodyFrame.Pelvis
                 : (BodyFrame?)null;
             if (frame.HasValue) rigid.Add((r, frame.Value));
         }

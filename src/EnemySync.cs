@@ -239,7 +239,7 @@ static class EnemySync
             EnemNum = e.EnemNum,
             Seed = e.Seed,
             PrefabKind = prefab.HasValue ? (byte)prefab.Value.Kind : (byte)255,
-            PrefabIndex = prefab?.Index ?? ushort.MaxValue,
+            PrefabIndex = (ushort)(prefab?.Index ?? ushort.MaxValue),
             LookHash = EnemyCatalog.LookHash(e.Root),
             Bones = paths.ToArray()
         };
@@ -460,7 +460,7 @@ static class EnemySync
         _replaying = true;
         try
         {
-            if (m.Event == BulletEvent.HitEnter)
+            if (m.Event == BulletEvent.Hit)
             {
                 bridge.HitByBullet(m.Damage, m.Caliber, pos, dir, normal, m.Gore);
                 var rb = bridge.GetComponent<UnityEngine.Rigidbody>() ?? bridge.GetComponentInParent<UnityEngine.Rigidbody>();
@@ -1063,7 +1063,7 @@ static class EnemySync
         _applyingHostFx = true;
         try
         {
-            if (m.Event == BulletEvent.HitEnter)
+            if (m.Event == BulletEvent.Hit)
                 bridge.HitByBullet(m.Damage, m.Caliber, pos, dir, normal, m.Gore);
             else
                 bridge.ExitedBullet(pos, normal, m.Caliber, dir, m.Gore);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Il2Cpp;
-using Il2CppHurricaneVR.Framework.Components;
 using Il2CppHurricaneVR.Framework.Core;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using Il2CppHurricaneVR.Framework.Weapons;

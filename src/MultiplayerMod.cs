@@ -186,7 +186,7 @@ public sealed class MultiplayerMod : MelonMod {
             else Session.StartHosting();
         }
         if (Keys.Pressed(VkF8)) {
-            if (Session.Role is Role.Host or Role.Client or Role.Connecting) StopSession();
+            if (Session.Role is Role.Host or Role.Client or Role.Joining) StopSession();
             else {
                 // This joins the first compatible host found. Otherwise it starts looking and the
                 // key must be pressed again.

@@ -1,7 +1,6 @@
 using BrutalistickMP.Core;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace BrutalistickMP
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Il2CppInterop.Runtime.Injection;
 
 namespace BrutalistickMP;
 

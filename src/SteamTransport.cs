@@ -46,13 +46,13 @@ internal sealed class SteamTransport : ITransport
         NativeLibrary.SetDllImportResolver(typeof(SteamTransport).Assembly, (name, _, _) =>
         {
             if (name != Native.Lib)
-                return nint.Zero;
+                return IntPtr.Zero;
             // Only a module the host process already has loaded is used; nothing is loaded from
             // disk here, so a missing module leaves the default probing to fail the P2P calls.
             var module = Native.GetModuleHandleW($"{Native.Lib}.dll");
-            if (module != nint.Zero)
+            if (module != IntPtr.Zero)
                 return module;
-            return nint.Zero;
+            return IntPtr.Zero;
         });
     }
 
@@ -62,15 +62,15 @@ internal sealed class SteamTransport : ITransport
         if (Ready)
             return true;
         // Not loaded yet just means keep polling; only the missing interface is an error.
-        if (Native.GetModuleHandleW("steam_api64.dll") == nint.Zero)
+        if (Native.GetModuleHandleW("steam_api64.dll") == IntPtr.Zero)
             return false;
 
         _user = Native.SteamAPI_SteamUser_v020();
         _friends = Native.SteamAPI_SteamFriends_v017();
         _networking = Native.SteamAPI_SteamNetworking_v006();
         _utils = Native.SteamAPI_SteamUtils_v009();
-        if (_user == nint.Zero || _friends == nint.Zero
-            || _networking == nint.Zero || _utils == nint.Zero)
+        if (_user == IntPtr.Zero || _friends == IntPtr.Zero
+            || _networking == IntPtr.Zero || _utils == IntPtr.Zero)
             throw new InvalidOperationException(
                 "steam_api64 is loaded but the ISteamUser/Friends/Networking/Utils accessors "
                 + "are missing - this Steam build predates the packed interfaces.");
