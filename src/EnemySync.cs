@@ -742,6 +742,39 @@ static class EnemySync
     }
 
     /// <summary>
+    /// When our hand takes hold of one of the host's enemies, the host carries it for us: it is
+    /// told which part, where on it, and where that is from our controller.
+    /// </summary>
+    public static void OnLocalGrab(Il2CppHurricaneVR.Framework.Core.HVRGrabbable grabbable,
+        Il2CppHurricaneVR.Framework.Core.Grabbers.HVRGrabberBase grabber)
+    {
+        if (!IsClient) return;
+        var hand = grabber.TryCast<Il2CppHurricaneVR.Framework.Core.Grabbers.HVRHandGrabber>();
+        if (hand == null) return;
+        var root = ((Component)grabbable.transform.root).gameObject;
+        if (!PuppetByRoot.TryGetValue(root.GetInstanceID(), out var p)) return;
+        int idx = hand.IsLeftHand ? 0 : 1;
+        var part = grabbable.transform;
+        var collider = grabbable.GetComponent<Collider>();
+        // Held at the point of the part nearest the hand.
+        var point = collider != null ? collider.ClosestPoint(hand.transform.position) : part.position;
+        var controller = PlayerRig.Controller(hand.IsLeftHand);
+        MyGrabs[idx] = new LocalGrab { NetId = p.NetId, Root = root.GetInstanceID() };
+        var w = Session!.Begin(MsgType.EnemyGrab);
+        new EnemyGrabMsg
+        {
+            NetId = p.NetId,
+            PartPath = Paths.Of(part, root.transform),
+            LeftHand = idx == 0,
+            Grabbing = true,
+            LocalAnchor = part.InverseTransformPoint(point).ToN(),
+            ControllerOffset = controller != null ? controller.InverseTransformDirection(point - controller.position).ToN() : default,
+        }.Write(w);
+        Session.SendToHost(true);
+        if (DevOptions.Probe) MelonLogger.Msg($"[probe] took hold of host enemy {p.NetId} by '{part.name}'");
+    }
+
+    /// <summary>
     /// When we let go of a host enemy, tell the host to drop its grip for that hand.
     /// </summary>
     public static void OnLocalRelease(Il2CppHurricaneVR.Framework.Core.HVRGrabbable grabbable,

@@ -9,6 +9,9 @@ using UnityEngine;
 using Math = System.Math;
 using Session = BrutalistickMP.Core.Session;
 
+[assembly: MelonInfo(typeof(BrutalistickMP.MultiplayerMod), "BrutalistickMP", BrutalistickMP.MultiplayerMod.Version, "BrutalistickMP")]
+[assembly: MelonGame]
+
 namespace BrutalistickMP;
 
 public sealed class MultiplayerMod : MelonMod {

@@ -40,8 +40,8 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void EveryPatch_FindsItsTargetInTheGame()
     {
+        Patched.Ensure();
         var harmony = new Harmony("BrutalistickMP.Tests");
-        harmony.PatchAll(typeof(MultiplayerMod).Assembly);
         var patched = harmony.GetPatchedMethods().Select(m => $"{m.DeclaringType!.Name}.{m.Name}").ToList();
         Assert.Contains("ColliderBridge.HitByBullet", patched);
         Assert.Contains("MissionAcceptUI.AcceptMission", patched);
