@@ -110,9 +110,10 @@ internal static class EnemyCatalog
             // only through the clone pass below.
             if (c.gameObject.activeSelf) sb.Append(c.name).Append('|');
         }
-        // Inactive objects are included so hidden clone parts still count toward the look.
+        // Inactive objects are included so hidden clone parts still count toward the look. The
+        // root itself is no part: a copy's root is renamed.
         foreach (var t in root.GetComponentsInChildren<Transform>(true))
-            if (t.name.EndsWith("(Clone)"))
+            if (t != root.transform && t.name.EndsWith("(Clone)"))
                 sb.Append(t.parent != null ? t.parent.name : "").Append('>')
                   .Append(t.name).Append('|');
         return Core.SceneHash.Of(sb.ToString());

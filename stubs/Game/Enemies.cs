@@ -162,7 +162,10 @@ namespace Il2Cpp
             else if (breachEnemyCurrentCount < breachEnemyCount) SpawnNewAIEnemy();
         }
 
-        /// <summary>Makes one enemy of the wave's type, its prefab picked on Unity's Random.</summary>
+        /// <summary>
+        /// Makes one enemy of the wave's type, its prefab picked on Unity's Random; a mixed wave
+        /// takes turns between ranged and melee.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public GameObject InstantiateEnemy(int enemNum)
         {
@@ -171,7 +174,7 @@ namespace Il2Cpp
                 1 => rangedPrefabs,
                 2 => meleePrefabs,
                 3 => zombiePrefabs,
-                _ => UnityEngine.Random.Range(0, 2) == 0 ? rangedPrefabs : meleePrefabs,
+                _ => enemNum % 2 == 0 ? rangedPrefabs : meleePrefabs,
             };
             var prefab = list is { Length: > 0 } ? list[UnityEngine.Random.Range(0, list.Length)] : dummyEnemyPrefab;
             return Instantiate(prefab);
@@ -482,18 +485,19 @@ namespace Il2Cpp
         }
     }
 
-    /// <summary>Dyes the clothes a colour from Unity's Random, and sometimes adds a vest.</summary>
+    /// <summary>Dyes the clothes a colour from Unity's Random, and sometimes adds a vest on the chest.</summary>
     public sealed class RandomClothesColorOnStart : MonoBehaviour
     {
         public Renderer[] clothes = Array.Empty<Renderer>();
         public GameObject vest;
+        public Transform chest;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start()
         {
             var color = new Color(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value);
             foreach (var r in clothes) r.sharedMaterial = new Material(r.sharedMaterial) { color = color };
-            if (vest != null && UnityEngine.Random.value < 0.5f) Instantiate(vest, transform);
+            if (vest != null && chest != null && UnityEngine.Random.value < 0.5f) Instantiate(vest, chest);
         }
     }
 

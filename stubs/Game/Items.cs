@@ -53,12 +53,11 @@ namespace Il2CppHurricaneVR.Framework.Core.Grabbers
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryGrab(HVRGrabbable grabbable, bool force = false)
         {
-            if (grabbable == null || GrabbedTarget != null) return false;
-            if (grabbable.IsBeingHeld)
-            {
-                if (!force) return false;
-                grabbable.ForceRelease();
-            }
+            if (grabbable == null || grabbable == GrabbedTarget) return false;
+            // Forced, whatever is in the way lets go: this hand's own load, or another's hold.
+            if ((GrabbedTarget != null || grabbable.IsBeingHeld) && !force) return false;
+            ForceRelease();
+            grabbable.ForceRelease();
             GrabbedTarget = grabbable;
             _heldAt = transform.InverseTransformPoint(grabbable.transform.position);
             _heldTurn = Quaternion.Inverse(transform.rotation) * grabbable.transform.rotation;

@@ -15,6 +15,9 @@ namespace UnityEngine
 
         internal static void DestroyLater(Object target, float delay) => Doomed.Add((Time.time + delay, target));
 
+        /// <summary>The game starts: its first scene loads on the first frame.</summary>
+        public static void Start() => SceneManager.LoadScene(SceneManager.FirstInBuild);
+
         /// <summary>
         /// One frame: the last frame's screen is shown, time moves on, a scene load asked for
         /// happens, behaviours start and update, physics steps, and late destroys come due.
@@ -191,12 +194,13 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new(SceneData.Active);
 
-        /// <summary>As in Unity, the load happens at the start of the next frame.</summary>
+        internal static string FirstInBuild => Build[0].Name;
+
+        /// <summary>As in Unity, the load happens at the start of the next frame; a scene not in the build is an error in the log.</summary>
         public static void LoadScene(string sceneName)
         {
-            if (Build.All(s => s.Name != sceneName))
-                throw new ArgumentException($"Scene '{sceneName}' couldn't be loaded because it has not been added to the build settings");
-            _pending = sceneName;
+            if (Build.Any(s => s.Name == sceneName)) _pending = sceneName;
+            else Console.WriteLine($"[Unity] Scene '{sceneName}' couldn't be loaded because it has not been added to the build settings");
         }
 
         internal static void LoadPending()

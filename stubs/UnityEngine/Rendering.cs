@@ -181,11 +181,10 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object { }
 
+    /// <summary>Sound; the stand-in's speaker is standard output too.</summary>
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip lastPlayed;
-
-        public void PlayOneShot(AudioClip clip) => lastPlayed = clip;
+        public void PlayOneShot(AudioClip clip) => Console.WriteLine($"[sound] '{clip?.name}' from '{name}'");
     }
 
     public sealed class ParticleSystem : Component
