@@ -15,6 +15,9 @@ using UnityEngine.SceneManagement;
 const double FrameTime = 1.0 / 50;
 var keys = new Dictionary<string, int> { ["F7"] = 0x76, ["F8"] = 0x77, ["F9"] = 0x78, ["F10"] = 0x79 };
 
+// The game loads Steam's library when it starts; the mod finds it already loaded.
+NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, "libsteam_api64.so"), out _);
+
 var assembly = Assembly.Load("BrutalistickMP");
 var info = assembly.GetCustomAttribute<MelonInfoAttribute>()!;
 MelonLogger.Msg($"Loading {info.Name} v{info.Version} by {info.Author}");

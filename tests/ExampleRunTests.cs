@@ -16,7 +16,9 @@ public sealed class ExampleRunTests
         private readonly Process _process;
         private readonly List<string> _lines = new();
 
-        public Player(params string[] args)
+        public Player(params string[] args) : this(new Dictionary<string, string>(), args) { }
+
+        public Player(Dictionary<string, string> environment, params string[] args)
         {
             var dir = Directory.CreateTempSubdirectory("bmp-").FullName;
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
@@ -26,6 +28,7 @@ public sealed class ExampleRunTests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            foreach (var (name, value) in environment) start.Environment[name] = value;
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
             foreach (var arg in args) start.ArgumentList.Add(arg);
             _process = Process.Start(start)!;
@@ -41,9 +44,11 @@ public sealed class ExampleRunTests
         public int Count(string pattern) => Regex.Matches(Log, pattern).Count;
         public IEnumerable<int> Numbers(string pattern) => Regex.Matches(Log, pattern).Select(m => int.Parse(m.Groups[1].Value));
 
+        public void Type(string line) => _process.StandardInput.WriteLine(line);
+
         public void Quit()
         {
-            _process.StandardInput.WriteLine("quit");
+            Type("quit");
             if (!_process.WaitForExit(15000)) _process.Kill(true);
         }
 
@@ -138,5 +143,33 @@ public sealed class ExampleRunTests
         Saw(host, @"\[autotest\] starting the wave", "the wave starts");
         Assert.Contains(client.Numbers(@"'HealthDisplay': Health (\d+)"), n => n < 100);
         Assert.DoesNotMatch(@"\[ERROR\]|threw", host.Log + client.Log);
+    }
+
+    private static Dictionary<string, string> SteamUser(string id, string name, string friend) => new()
+    {
+        ["BMP_STEAM_ID"] = id,
+        ["BMP_STEAM_NAME"] = name,
+        ["BMP_STEAM_FRIENDS"] = friend,
+    };
+
+    [Fact]
+    public void OverSteam_F7Hosts_AFriendJoinsByItself_AndF8Leaves()
+    {
+        using var host = new Player(SteamUser("76561198000000001", "Alice", "76561198000000002=Bob"));
+        using var client = new Player(SteamUser("76561198000000002", "Bob", "76561198000000001=Alice"));
+        Until(() => host.Has("Steam ready: Alice"), 30);
+        host.Type("F7");
+        Until(() => client.Has(@"Role: Client on Alice\n  Alice \d+ ms") && host.Has(@"Role: Host\n  Bob \d+ ms"), 30);
+        client.Type("F8");
+        Until(() => host.Has("Toast: Bob left"), 15);
+        client.Quit();
+        host.Quit();
+
+        Saw(host, "Toast: Hosting", "F7 hosts");
+        Saw(client, "Toast: Joined Alice's game", "the friend joins by itself");
+        Saw(client, @"Role: Client on Alice\n  Alice \d+ ms", "the friend's panel shows the host and the round trip");
+        Saw(host, @"Role: Host\n  Bob \d+ ms", "the host's panel shows the friend");
+        Saw(client, "Toast: Left multiplayer", "F8 leaves");
+        Saw(host, "Toast: Bob left", "the host hears it");
     }
 }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using BrutalistickMP.Core;
 using HarmonyLib;
 using Il2Cpp;
@@ -50,6 +51,24 @@ public sealed class ModTests : IDisposable
         var patchClasses = typeof(MultiplayerMod).Assembly.GetTypes().Count(t => t.GetCustomAttributes<HarmonyPatch>().Any());
         // The probe's two patches are left out unless --bmp-probe is given.
         Assert.Equal(patchClasses - 2, patched.Count);
+    }
+
+    [DllImport("user32")]
+    private static extern void BmpSetKey(int vKey, int down);
+
+    [Fact]
+    public void AKey_IsPressedOnlyOnTheFrameItGoesDown()
+    {
+        const int f9 = 0x78;
+        Assert.False(Keys.Pressed(f9));
+        BmpSetKey(f9, 1);
+        Assert.True(Keys.Pressed(f9));
+        Assert.False(Keys.Pressed(f9));
+        BmpSetKey(f9, 0);
+        Assert.False(Keys.Pressed(f9));
+        BmpSetKey(f9, 1);
+        Assert.True(Keys.Pressed(f9));
+        BmpSetKey(f9, 0);
     }
 
     [Fact]
