@@ -15,7 +15,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public bool WasCollected => false;
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public T Cast<T>() where T : Il2CppObjectBase => (T)this;
     }
 }
 
@@ -36,7 +35,6 @@ namespace Il2CppSystem
         internal Type(System.Type type) => _type = type;
 
         public string Name => _type.Name;
-        public string FullName => _type.FullName;
     }
 }
 
@@ -53,7 +51,6 @@ namespace Il2CppSystem.Collections.Generic
         public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
         public void Clear() => _items.Clear();
-        public bool Contains(T item) => _items.Contains(item);
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -86,8 +83,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             var items = Items.Select(i => (T)remap(i)).ToArray();
             return Activator.CreateInstance(GetType(), new object[] { items });
         }
-
-        public static implicit operator T[](Il2CppArrayBase<T> array) => array?.Items;
     }
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
@@ -100,7 +95,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppStringArray : Il2CppArrayBase<string>
     {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
         public Il2CppStringArray(string[] items) : base(items) { }
 
         public static implicit operator Il2CppStringArray(string[] items) => items == null ? null : new(items);

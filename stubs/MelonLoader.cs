@@ -25,14 +25,8 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
+        /// <summary>Without a developer and name, the melon is for any game.</summary>
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 
     /// <summary>Marks a class to be registered with the IL2CPP domain when the mod loads.</summary>

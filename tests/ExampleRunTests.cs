@@ -20,7 +20,7 @@ public sealed class ExampleRunTests
 
         public Player(Dictionary<string, string> environment, params string[] args)
         {
-            var dir = Directory.CreateTempSubdirectory("bmp-").FullName;
+            var dir = Folder = Directory.CreateTempSubdirectory("bmp-").FullName;
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
                 WorkingDirectory = dir,
@@ -37,6 +37,9 @@ public sealed class ExampleRunTests
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
         }
+
+        /// <summary>The game's folder, where its UserData is.</summary>
+        public string Folder { get; }
 
         public string Log { get { lock (_lines) return string.Join("\n", _lines); } }
 
@@ -160,6 +163,11 @@ public sealed class ExampleRunTests
         Until(() => host.Has("Steam ready: Alice"), 30);
         host.Type("F7");
         Until(() => client.Has(@"Role: Client on Alice\n  Alice \d+ ms") && host.Has(@"Role: Host\n  Bob \d+ ms"), 30);
+        host.Type("F10");
+        Until(() => host.Has("Toast: Echo test on"), 15);
+        host.Type("F10");
+        host.Type("F9");
+        Until(() => host.Has("panel hidden"), 15);
         client.Type("F8");
         Until(() => host.Has("Toast: Bob left"), 15);
         client.Quit();
@@ -171,5 +179,8 @@ public sealed class ExampleRunTests
         Saw(host, @"Role: Host\n  Bob \d+ ms", "the host's panel shows the friend");
         Saw(client, "Toast: Left multiplayer", "F8 leaves");
         Saw(host, "Toast: Bob left", "the host hears it");
+        Saw(host, "world text 'NameTag': Echo \\(you\\)", "F10 puts the echo copy in front of the host");
+        Saw(host, "Toast: Echo test off", "F10 again takes it away");
+        Assert.Contains("ShowOverlay = false", File.ReadAllText(Path.Combine(host.Folder, "UserData", "MelonPreferences.cfg")));
     }
 }

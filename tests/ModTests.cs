@@ -128,16 +128,43 @@ public sealed class ModTests : IDisposable
         PlayerRig.Reset();
         var toast = new VrToast();
 
-        string shown = "";
-        shown += Frames(1, everyFrame: () => toast.Show("Hosting."));
+        var shown = Frames(1, everyFrame: () => toast.Show("Hosting."));
         var text = UnityEngine.Object.FindObjectsOfType<TextMesh>().Single(t => t.name == "Toast");
+        var head = PlayerRig.Head;
         Assert.Contains("world text 'Toast': Hosting.", shown);
-        Assert.Equal(2.2f, text.transform.position.x, 3);
-        Assert.Equal(1.7f, text.transform.position.y, 3);
+        Assert.True(UnityEngine.Vector3.Distance(head.position + head.forward * 1.2f, text.transform.position) < 0.001f);
 
         Frames(45, everyFrame: toast.Update);
         Assert.False(text.gameObject.activeInHierarchy);
         UnityEngine.Object.Destroy(camera);
+    }
+
+    [Fact]
+    public void AnAvatar_ShowsOnlyInOurSceneAndWhileItsPlayerKeepsSending()
+    {
+        var avatar = new RemoteAvatar("Friend", new Color(1, 0, 0), 42);
+        var root = UnityEngine.Object.FindObjectsOfType<GameObject>(true).Last(g => g.name == "BrutalistickMP Avatar (Friend)");
+        int here = SceneHash.Of("Farmland");
+        var pose = new PoseData
+        {
+            HeadPos = new(0, 1.7f, 2), ChestPos = new(0, 1.4f, 2), PelvisPos = new(0, 1, 2), LeftHandPos = new(-0.3f, 1.2f, 2), RightHandPos = new(0.3f, 1.2f, 2),
+            HeadRot = System.Numerics.Quaternion.Identity, ChestRot = System.Numerics.Quaternion.Identity, PelvisRot = System.Numerics.Quaternion.Identity,
+            LeftHandRot = System.Numerics.Quaternion.Identity, RightHandRot = System.Numerics.Quaternion.Identity,
+        };
+        avatar.Push(new PoseMsg { Time = 1, SceneHash = here, Pose = pose });
+        avatar.Update(0.02f, here, null!);
+        Assert.True(root.activeSelf);
+
+        avatar.Update(0.02f, SceneHash.Of("MainHub"), null!);
+        Assert.False(root.activeSelf);
+
+        // Three seconds without a pose is a player who stopped sending.
+        avatar.Update(3f, here, null!);
+        Assert.False(root.activeSelf);
+        avatar.Push(new PoseMsg { Time = 2, SceneHash = here, Pose = pose });
+        avatar.Update(0.02f, here, null!);
+        Assert.True(root.activeSelf);
+        avatar.Destroy();
     }
 
     [Fact]

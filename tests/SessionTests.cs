@@ -189,6 +189,27 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
+    public void AHostThatRestarts_IsJoinedAgain()
+    {
+        var host = Peer(1);
+        var a = Peer(2);
+        host.StartHosting();
+        a.StartLooking();
+        Until(() => a.Role == Role.Client, host, a);
+        Run(4);
+
+        // The host's game starts over on the same slot, knowing nobody.
+        _transports[0].Dispose();
+        _sessions.Remove(host);
+        var restarted = Peer(1);
+        restarted.StartHosting();
+        Until(() => restarted.Peers.ContainsKey(a.LocalId) && a.Role == Role.Client);
+
+        Assert.Contains("Host restarted, rejoining", _log);
+        Assert.Equal(restarted.LocalId, a.HostId);
+    }
+
+    [Fact]
     public void ATruncatedPacket_IsDroppedWithoutHarm()
     {
         var host = Peer(1);

@@ -105,6 +105,45 @@ public sealed class SyncTests
     private static T Grabber<T>(string name) where T : HVRGrabberBase => new GameObject(name).AddComponent<T>();
 
     [Fact]
+    public void AClient_CannotStartAMissionOfItsOwn()
+    {
+        using var pair = new Pair(modIsClient: true);
+        var board = new GameObject("MissionBoard").AddComponent<MissionAcceptUI>();
+        MissionAcceptUI.acceptedMission = null;
+
+        board.AcceptMission(new MissionData { sceneName = "Farmland" });
+        Assert.Null(MissionAcceptUI.acceptedMission);
+    }
+
+    [Fact]
+    public void TheHostsMissionAndMenuButtons_AreRepeatedOnItsClients()
+    {
+        using var pair = new Pair(modIsClient: false);
+        var missions = new List<MissionInfo>();
+        var scenes = new List<string>();
+        var restarts = 0;
+        pair.Client.MissionReceived += missions.Add;
+        pair.Client.SelectSceneReceived += scenes.Add;
+        pair.Client.RestartReceived += () => restarts++;
+        var board = new GameObject("MissionBoard").AddComponent<MissionAcceptUI>();
+        var menu = new GameObject("Menu").AddComponent<MenuUIManager>();
+        var complete = new GameObject("MissionComplete").AddComponent<MissionComplete>();
+
+        board.AcceptMission(new MissionData { sceneName = "Farmland", waveLength = 6, enemyType = 2, itemsToUnlock = new[] { "9mmPistol" } });
+        menu.RestartScene();
+        complete.ContinueMission();
+        menu.SelectScene("Farmland");
+        complete.ReturnToMainHub();
+        pair.Until(() => missions.Count == 1 && restarts == 1 && scenes.Count == 2 && pair.Received.Any(m => m.Type == MsgType.ContinueMission));
+        // The scene loads asked for happen now, so none is left for a later test.
+        EngineLoop.RunFrame(0.02f);
+
+        Assert.Equal(("Farmland", 6, 2), (missions[0].SceneName, missions[0].WaveLength, missions[0].EnemyType));
+        Assert.Equal(new[] { "9mmPistol" }, missions[0].ItemsToUnlock);
+        Assert.Equal(new[] { "Farmland", "MainHub" }, scenes);
+    }
+
+    [Fact]
     public void OnlyAHandsGrab_SharesAnItem()
     {
         using var pair = new Pair(modIsClient: false);

@@ -2,7 +2,6 @@
 // time, Unity's seeded Random, layers, and the frame loop that starts and updates behaviours and
 // steps physics. The frame loop is what the real engine runs by itself; here the program that
 // hosts the mod calls EngineLoop.RunFrame once a frame.
-using System.Diagnostics;
 using System.Reflection;
 using UnityEngine.SceneManagement;
 
@@ -82,15 +81,11 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
-
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float dt)
         {
@@ -98,7 +93,6 @@ namespace UnityEngine
             unscaledTime += dt;
             deltaTime = dt * timeScale;
             time += deltaTime;
-            frameCount++;
         }
     }
 

@@ -22,13 +22,7 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => N.Vector3.Cross(a, b);
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Math.Clamp(t, 0f, 1f);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 MoveTowards(Vector3 from, Vector3 to, float step)
-        {
-            var d = to - from;
-            return d.magnitude <= step ? to : from + d.normalized * step;
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -79,8 +73,6 @@ namespace UnityEngine
 
         public static implicit operator N.Quaternion(Quaternion q) => new(q.x, q.y, q.z, q.w);
         public static implicit operator Quaternion(N.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
-
-        public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
     }
 
     public struct Color
@@ -90,8 +82,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
         public static Color white => new(1, 1, 1);
-
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Rect
@@ -112,8 +102,6 @@ namespace UnityEngine
             normal = inNormal.normalized;
             distance = -Vector3.Dot(normal, inPoint);
         }
-
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
     }
 
     public struct Bounds
@@ -123,18 +111,5 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
 
         public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
-
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
-    }
-
-    public static class Mathf
-    {
-        public const float Deg2Rad = MathF.PI / 180f;
-        public const float Rad2Deg = 180f / MathF.PI;
-
-        public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
-        public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public int GetInstanceID() => _id;
-        public override string ToString() => $"{name} ({GetIl2CppType().Name})";
 
         private static bool IsNull(Object o) => o is null || o.Destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
@@ -221,7 +220,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !IsAsset && !Destroyed
             && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
@@ -377,7 +375,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p)
         {

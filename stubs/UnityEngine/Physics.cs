@@ -217,15 +217,12 @@ namespace UnityEngine
         public float mass = 1f;
         public float drag;
         public Vector3 linearVelocity;
-        public Vector3 angularVelocity;
         public RigidbodyInterpolation interpolation;
 
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 position => transform.position;
 
         public void MovePosition(Vector3 target) => transform.position = target;
-        public void MoveRotation(Quaternion target) => transform.rotation = target;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -271,13 +268,11 @@ namespace UnityEngine
         public float distance;
 
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public struct ContactPoint
     {
         public Vector3 point;
-        public Vector3 normal;
     }
 
     /// <summary>One side's view of a contact: the other collider and body, and how they met.</summary>
@@ -285,12 +280,9 @@ namespace UnityEngine
     {
         internal ContactPoint Contact;
 
-        public Collider collider { get; internal set; }
         public Rigidbody rigidbody { get; internal set; }
         public Vector3 relativeVelocity { get; internal set; }
         public Vector3 impulse { get; internal set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public int contactCount => 1;
 
         public ContactPoint GetContact(int index) => Contact;
@@ -398,14 +390,12 @@ namespace UnityEngine
         private static Collision Seen(Collider self, Collider other, Rigidbody selfBody, Rigidbody otherBody)
         {
             var relative = (otherBody?.linearVelocity ?? Vector3.zero) - (selfBody?.linearVelocity ?? Vector3.zero);
-            var point = self.ClosestPoint(other.bounds.center);
             return new Collision
             {
-                collider = other,
                 rigidbody = otherBody,
                 relativeVelocity = relative,
                 impulse = relative * (otherBody?.mass ?? selfBody?.mass ?? 1f),
-                Contact = new ContactPoint { point = point, normal = (point - other.bounds.center).normalized },
+                Contact = new ContactPoint { point = self.ClosestPoint(other.bounds.center) },
             };
         }
     }

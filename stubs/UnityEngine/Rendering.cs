@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public Bounds bounds;
 
-        public Mesh() { }
         public Mesh(string name, Vector3 size) { this.name = name; bounds = new Bounds(Vector3.zero, size); }
 
         /// <summary>Unity's built-in shapes, by their bounds.</summary>
@@ -76,7 +75,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -90,8 +88,6 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         protected virtual Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
@@ -192,7 +188,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
     }
 
     /// <summary>The immediate-mode GUI: what OnGUI draws in a frame is printed when it differs from the last frame's.</summary>
