@@ -1,7 +1,7 @@
 // Plays MelonLoader's part, and no more: loads the mod that MelonInfo names, applies its Harmony
 // patches and calls its lifecycle while the stand-in game runs frame by frame. Standard input is
-// the player's hands: a key name (F7 to F10) presses that key for a frame, and a few words press
-// the game's own menu buttons.
+// the player's hands: a key name (F7 to F10) presses that key for a frame, a few words press the
+// game's own menu buttons, and one pulls the spawn gun's trigger.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
@@ -35,7 +35,7 @@ new Thread(() =>
     while (Console.ReadLine() is { } line) input.Add(line.Trim());
     input.Add("quit");
 }) { IsBackground = true }.Start();
-Console.WriteLine("Type F7 to F10 to press a key, or: scene <name>, accept, restart, continue, hub, quit");
+Console.WriteLine("Type F7 to F10 to press a key, or: scene <name>, accept, restart, continue, hub, spawn <item>, quit");
 
 var clock = Stopwatch.StartNew();
 var last = 0.0;
@@ -92,6 +92,11 @@ static void Press(string line)
         case "restart" when Find<MenuUIManager>() is { } menu: menu.RestartScene(); break;
         case "continue" when Find<MissionComplete>() is { } complete: complete.ContinueMission(); break;
         case "hub" when Find<MissionComplete>() is { } complete: complete.ReturnToMainHub(); break;
+        case "spawn" when words.Length == 2 && Find<SpawnGunManager>() is { } gun
+                          && SpawnGunManager.spawnableItems.FirstOrDefault(i => i.spawnableName == words[1]) is { } item:
+            gun.currentSpawnableItem = item;
+            gun.SpawnItem();
+            break;
         default: Console.WriteLine($"There is no '{line}' to do here"); break;
     }
 }
