@@ -30,9 +30,10 @@ internal sealed class DesktopOverlay {
         text.Append($"Echo test: {(echoOn ? "on" : "off")}\n");
         text.Append("F7 host/stop  F8 join/leave  F9 panel  F10 echo");
 
-        var area = new Rect(10, 10, 330, 20 + 18 * text.ToString().Split('\n').Length);
+        var shown = text.ToString();
+        var area = new Rect(10, 10, 330, 20 + 18 * shown.Split('\n').Length);
         GUI.Box(area, "");
-        GUI.Label(new Rect(area.x + 8, area.y + 6, area.width - 16, area.height - 12), text.ToString());
+        GUI.Label(new Rect(area.x + 8, area.y + 6, area.width - 16, area.height - 12), shown);
     }
 
     private static string Name(Session session, ulong id)

@@ -109,24 +109,24 @@ namespace UnityEngine
         /// </summary>
         private static void Remap(Component c, Dictionary<Object, Object> map)
         {
+            object Map(object x) => x is Object o && map.TryGetValue(o, out var copy) ? copy : x;
             for (var type = c.GetType(); type != typeof(Component); type = type.BaseType)
             {
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var value = f.GetValue(c);
-                    if (value is Object o) { if (map.TryGetValue(o, out var to)) f.SetValue(c, to); }
-                    else if (value is ICopyable copyable) f.SetValue(c, copyable.CopyWith(x => x is Object ox && map.TryGetValue(ox, out var m) ? m : x));
+                    if (value is Object) f.SetValue(c, Map(value));
+                    else if (value is ICopyable copyable) f.SetValue(c, copyable.CopyWith(Map));
                     else if (value is Array array)
                     {
                         var fresh = (Array)array.Clone();
-                        for (int i = 0; i < fresh.Length; i++)
-                            if (fresh.GetValue(i) is Object e && map.TryGetValue(e, out var m)) fresh.SetValue(m, i);
+                        for (int i = 0; i < fresh.Length; i++) fresh.SetValue(Map(fresh.GetValue(i)), i);
                         f.SetValue(c, fresh);
                     }
                     else if (value is IList list && value.GetType().IsGenericType)
                     {
                         var fresh = (IList)Activator.CreateInstance(value.GetType());
-                        foreach (var e in list) fresh.Add(e is Object eo && map.TryGetValue(eo, out var m) ? m : e);
+                        foreach (var e in list) fresh.Add(Map(e));
                         f.SetValue(c, fresh);
                     }
                 }

@@ -305,7 +305,7 @@ namespace UnityEngine
             bool triggers = queryTriggerInteraction == QueryTriggerInteraction.Collide
                 || queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
             float best = maxDistance;
-            foreach (var c in Colliders())
+            foreach (var c in Colliders(GameObject.Live))
             {
                 if ((layerMask & (1 << c.gameObject.layer)) == 0 || c.isTrigger && !triggers) continue;
                 if (!c.Cast(origin, dir, out var distance, out var normal) || distance > best) continue;
@@ -315,10 +315,10 @@ namespace UnityEngine
             return hitInfo.collider != null;
         }
 
-        private static List<Collider> Colliders()
+        private static List<Collider> Colliders(IEnumerable<GameObject> objects)
         {
             var all = new List<Collider>();
-            foreach (var go in GameObject.Live)
+            foreach (var go in objects)
                 if (go.activeInHierarchy)
                     foreach (var c in go.Components)
                         if (c is Collider { enabled: true } col) all.Add(col);
@@ -345,7 +345,7 @@ namespace UnityEngine
                 if (body.drag > 0) body.linearVelocity *= 1f / (1f + body.drag * dt);
             }
 
-            var colliders = Colliders();
+            var colliders = Colliders(live);
             var boxes = colliders.Select(c => c.WorldBox()).ToArray();
             var bodies = colliders.Select(c => c.attachedRigidbody).ToArray();
             var roots = colliders.Select(c => c.transform.root).ToArray();
