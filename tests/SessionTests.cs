@@ -50,6 +50,19 @@ public sealed class SessionTests : IDisposable
         }
     }
 
+    /// <summary>A host and two clients that have heard of each other.</summary>
+    private (Session Host, Session A, Session B) ThreePlayers()
+    {
+        var host = Peer(1);
+        var a = Peer(2);
+        var b = Peer(3);
+        host.StartHosting();
+        a.StartLooking();
+        b.StartLooking();
+        Until(() => a.Peers.Count == 2 && b.Peers.Count == 2);
+        return (host, a, b);
+    }
+
     public void Dispose()
     {
         foreach (var t in _transports) t.Dispose();
@@ -87,13 +100,7 @@ public sealed class SessionTests : IDisposable
     [Fact]
     public void PoseFromAClient_ReachesTheHostAndIsRelayedToTheOthers()
     {
-        var host = Peer(1);
-        var a = Peer(2);
-        var b = Peer(3);
-        host.StartHosting();
-        a.StartLooking();
-        b.StartLooking();
-        Until(() => a.Role == Role.Client && b.Role == Role.Client && a.Peers.Count == 2 && b.Peers.Count == 2);
+        var (host, a, b) = ThreePlayers();
 
         var atHost = new List<PoseMsg>();
         var atB = new List<PoseMsg>();
@@ -111,13 +118,7 @@ public sealed class SessionTests : IDisposable
     [Fact]
     public void Leaving_IsToldToTheHostAndTheOtherClients()
     {
-        var host = Peer(1);
-        var a = Peer(2);
-        var b = Peer(3);
-        host.StartHosting();
-        a.StartLooking();
-        b.StartLooking();
-        Until(() => a.Peers.Count == 2 && b.Peers.Count == 2);
+        var (host, a, b) = ThreePlayers();
 
         var left = new List<(ulong, string)>();
         host.PeerLeft += (p, reason) => left.Add((p.Id, reason));

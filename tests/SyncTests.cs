@@ -34,6 +34,9 @@ internal sealed class Pair : IDisposable
     public readonly List<(MsgType Type, byte[] Body)> Received = new();
     private double _now;
 
+    /// <summary>The game's catalog, which a test may replace; it is put back afterwards.</summary>
+    private readonly Il2CppSystem.Collections.Generic.List<SpawnableItemInfo> _catalog = SpawnGunManager.spawnableItems;
+
     private static readonly PropertyInfo ModSession = typeof(MultiplayerMod).GetProperty("Session", BindingFlags.NonPublic | BindingFlags.Static)!;
 
     public Pair(bool modIsClient)
@@ -86,6 +89,8 @@ internal sealed class Pair : IDisposable
         EnemySync.OnSessionEnded();
         ItemSync.OnSessionEnded();
         ModSession.SetValue(null, null);
+        SpawnGunManager.spawnableItems = _catalog;
+        ItemCatalog.Forget();
         _hostTransport.Dispose();
         _clientTransport.Dispose();
     }
@@ -164,96 +169,78 @@ public sealed class SyncTests
     public void AClientsSpawnGun_AsksTheHostForEnemies_AndSharesNothingOfItsOwnThen()
     {
         using var pair = new Pair(modIsClient: true);
-        var saved = SpawnGunManager.spawnableItems;
-        try
-        {
-            var enemy = new GameObject("Handgun");
-            enemy.AddComponent<StickHealth>();
-            enemy.SetActive(false);
-            var pistol = Item("9mmPistol");
-            pistol.SetActive(false);
-            SpawnGunManager.spawnableItems = new Il2CppSystem.Collections.Generic.List<SpawnableItemInfo>();
-            var enemyEntry = new SpawnableItemInfo { spawnableName = "Handgun", spawnableType = SpawnableItemInfo.SpawnableType.Enemy, itemPrefab = enemy };
-            var pistolEntry = new SpawnableItemInfo { spawnableName = "Pistol", spawnableType = SpawnableItemInfo.SpawnableType.Weapon, itemPrefab = pistol };
-            SpawnGunManager.spawnableItems.Add(enemyEntry);
-            SpawnGunManager.spawnableItems.Add(pistolEntry);
-            ItemCatalog.Forget();
+        var enemy = new GameObject("Handgun");
+        enemy.AddComponent<StickHealth>();
+        enemy.SetActive(false);
+        var pistol = Item("9mmPistol");
+        pistol.SetActive(false);
+        SpawnGunManager.spawnableItems = new Il2CppSystem.Collections.Generic.List<SpawnableItemInfo>();
+        var enemyEntry = new SpawnableItemInfo { spawnableName = "Handgun", spawnableType = SpawnableItemInfo.SpawnableType.Enemy, itemPrefab = enemy };
+        var pistolEntry = new SpawnableItemInfo { spawnableName = "Pistol", spawnableType = SpawnableItemInfo.SpawnableType.Weapon, itemPrefab = pistol };
+        SpawnGunManager.spawnableItems.Add(enemyEntry);
+        SpawnGunManager.spawnableItems.Add(pistolEntry);
+        ItemCatalog.Forget();
 
-            var gun = new GameObject("SpawnGun").AddComponent<SpawnGunManager>();
-            // Something the gun made earlier, not shared yet, is the newest thing it made.
-            var earlier = UnityEngine.Object.Instantiate(pistol);
-            earlier.SetActive(true);
-            gun.spawnedItems.Add(earlier);
-            gun.spawnableTargetPos = new UnityEngine.Vector3(3, 0, 1);
-            gun.currentSpawnableItem = enemyEntry;
-            gun.SpawnItem();
-            pair.Until(() => pair.Received.Any(m => m.Type == MsgType.EnemySpawnRequest));
-            pair.Settle();
-            Assert.Single(gun.spawnedItems);
-            Assert.Equal(0, ItemSync.SharedCount);
-            Assert.DoesNotContain(pair.Received, m => m.Type == MsgType.ItemSpawn);
-            var request = pair.Read(MsgType.EnemySpawnRequest, r => EnemySpawnRequestMsg.Read(ref r));
-            Assert.Equal("Handgun", request.Prefab);
-            Assert.Equal(3f, request.Position.X);
+        var gun = new GameObject("SpawnGun").AddComponent<SpawnGunManager>();
+        // Something the gun made earlier, not shared yet, is the newest thing it made.
+        var earlier = UnityEngine.Object.Instantiate(pistol);
+        earlier.SetActive(true);
+        gun.spawnedItems.Add(earlier);
+        gun.spawnableTargetPos = new UnityEngine.Vector3(3, 0, 1);
+        gun.currentSpawnableItem = enemyEntry;
+        gun.SpawnItem();
+        pair.Until(() => pair.Received.Any(m => m.Type == MsgType.EnemySpawnRequest));
+        pair.Settle();
+        Assert.Single(gun.spawnedItems);
+        Assert.Equal(0, ItemSync.SharedCount);
+        Assert.DoesNotContain(pair.Received, m => m.Type == MsgType.ItemSpawn);
+        var request = pair.Read(MsgType.EnemySpawnRequest, r => EnemySpawnRequestMsg.Read(ref r));
+        Assert.Equal("Handgun", request.Prefab);
+        Assert.Equal(3f, request.Position.X);
 
-            gun.currentSpawnableItem = pistolEntry;
-            gun.SpawnItem();
-            pair.Until(() => pair.Received.Any(m => m.Type == MsgType.ItemSpawn));
-            Assert.Equal(2, gun.spawnedItems.Count);
-            Assert.Equal(1, ItemSync.SharedCount);
-            Assert.Equal("9mmPistol", pair.Read(MsgType.ItemSpawn, r => ItemSpawnMsg.Read(ref r)).Key);
-        }
-        finally
-        {
-            SpawnGunManager.spawnableItems = saved;
-            ItemCatalog.Forget();
-        }
+        gun.currentSpawnableItem = pistolEntry;
+        gun.SpawnItem();
+        pair.Until(() => pair.Received.Any(m => m.Type == MsgType.ItemSpawn));
+        Assert.Equal(2, gun.spawnedItems.Count);
+        Assert.Equal(1, ItemSync.SharedCount);
+        Assert.Equal("9mmPistol", pair.Read(MsgType.ItemSpawn, r => ItemSpawnMsg.Read(ref r)).Key);
     }
 
     [Fact]
     public void AClientsHand_OnAHostEnemy_IsCarriedByTheHost_AndLetGo()
     {
         using var pair = new Pair(modIsClient: true);
-        var saved = SpawnGunManager.spawnableItems;
-        try
-        {
-            var enemy = new GameObject("Grunt");
-            enemy.AddComponent<StickHealth>();
-            var chest = Item("UpperChest");
-            chest.transform.SetParent(enemy.transform);
-            chest.transform.localPosition = new UnityEngine.Vector3(0, 1.3f, 0);
-            enemy.SetActive(false);
-            SpawnGunManager.spawnableItems = new Il2CppSystem.Collections.Generic.List<SpawnableItemInfo>();
-            SpawnGunManager.spawnableItems.Add(new SpawnableItemInfo { spawnableType = SpawnableItemInfo.SpawnableType.Enemy, itemPrefab = enemy });
-            ItemCatalog.Forget();
+        var enemy = new GameObject("Grunt");
+        enemy.AddComponent<StickHealth>();
+        var chest = Item("UpperChest");
+        chest.transform.SetParent(enemy.transform);
+        chest.transform.localPosition = new UnityEngine.Vector3(0, 1.3f, 0);
+        enemy.SetActive(false);
+        SpawnGunManager.spawnableItems = new Il2CppSystem.Collections.Generic.List<SpawnableItemInfo>();
+        SpawnGunManager.spawnableItems.Add(new SpawnableItemInfo { spawnableType = SpawnableItemInfo.SpawnableType.Enemy, itemPrefab = enemy });
+        ItemCatalog.Forget();
 
-            var w = pair.Host.Begin(MsgType.FirstGameplay);
-            new EnemySpawnMsg { NetId = 7, Template = EnemyTemplate.Prefab, ScenePath = "Grunt", Seed = 5, PrefabKind = 255, Bones = ["UpperChest"] }.Write(w);
-            pair.Host.SendToClients(true);
-            pair.Until(() => EnemySync.PuppetCount == 1);
-            var part = UnityEngine.Object.FindObjectsOfType<HVRGrabbable>().Single(g => EnemySync.IsPuppet(g.transform.root.gameObject));
+        var w = pair.Host.Begin(MsgType.FirstGameplay);
+        new EnemySpawnMsg { NetId = 7, Template = EnemyTemplate.Prefab, ScenePath = "Grunt", Seed = 5, PrefabKind = 255, Bones = ["UpperChest"] }.Write(w);
+        pair.Host.SendToClients(true);
+        pair.Until(() => EnemySync.PuppetCount == 1);
+        var part = UnityEngine.Object.FindObjectsOfType<HVRGrabbable>().Single(g => EnemySync.IsPuppet(g.transform.root.gameObject));
 
-            Assert.True(Grabber<HVRGrabberBase>("Holster").TryGrab(part));
-            pair.Settle();
-            Assert.Empty(pair.Received);
+        Assert.True(Grabber<HVRGrabberBase>("Holster").TryGrab(part));
+        pair.Settle();
+        Assert.Empty(pair.Received);
 
-            var hand = Grabber<HVRHandGrabber>("RightHand");
-            hand.transform.position = new UnityEngine.Vector3(0.5f, 1.3f, 0);
-            Assert.True(hand.TryGrab(part, true));
-            pair.Until(() => pair.Received.Count == 1);
-            var grab = pair.Read(MsgType.EnemyGrab, r => EnemyGrabMsg.Read(ref r));
-            Assert.Equal((7, "UpperChest", false, true), (grab.NetId, grab.PartPath, grab.LeftHand, grab.Grabbing));
-            // The box around the chest is a metre wide; the hand holds its near face.
-            Assert.Equal(0.5f, grab.LocalAnchor.X, 3);
+        var hand = Grabber<HVRHandGrabber>("RightHand");
+        hand.transform.position = new UnityEngine.Vector3(0.5f, 1.3f, 0);
+        Assert.True(hand.TryGrab(part, true));
+        pair.Until(() => pair.Received.Count == 1);
+        var grab = pair.Read(MsgType.EnemyGrab, r => EnemyGrabMsg.Read(ref r));
+        Assert.Equal((7, "UpperChest", false, true), (grab.NetId, grab.PartPath, grab.LeftHand, grab.Grabbing));
+        // The box around the chest is a metre wide; the hand holds its near face.
+        Assert.Equal(0.5f, grab.LocalAnchor.X, 3);
 
-            hand.ForceRelease();
-            pair.Until(() => pair.Received.Count == 2);
-            Assert.False(pair.Read(MsgType.EnemyGrab, r => EnemyGrabMsg.Read(ref r)).Grabbing);
-        }
-        finally
-        {
-            SpawnGunManager.spawnableItems = saved;
-            ItemCatalog.Forget();
-        }
+        hand.ForceRelease();
+        pair.Until(() => pair.Received.Count == 2);
+        Assert.False(pair.Read(MsgType.EnemyGrab, r => EnemyGrabMsg.Read(ref r)).Grabbing);
     }
 }
