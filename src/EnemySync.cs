@@ -1032,9 +1032,9 @@ static class EnemySync
             // A state with a different bone count can't be mapped onto this copy, so it's dropped.
             if (!Puppets.TryGetValue(s.NetId, out var p) || s.Bones.Length != p.Bones.Length) continue;
             p.Buffer.Add(m.Time, s.Bones);
-            // Cause 0 is used when the death is only known from a state flag; the EnemyDied
-            // message brings the real one.
-            if ((s.Flags & EnemyFlags.Dead) != 0 && !p.Dead) MarkDead(p, 0);
+            // A state flag only marks the copy dead; the EnemyDied message brings the real cause
+            // and runs the kill regeneration.
+            if ((s.Flags & EnemyFlags.Dead) != 0 && !p.Dead && p.Health != null) p.Health.isDead = true;
         }
     }
 

@@ -184,13 +184,13 @@ internal static class PlayerProxies
             float hostDist = IsAlive(host) ? Vector3.Distance(at, host.transform.position.ToN()) : float.MaxValue;
             ulong best = 0;
             float bestDist = hostDist;
-            // Starts at the host's distance; replaced below when the current target is a body
-            // still present.
-            float currentDist = hostDist;
+            // Starts at the host's distance when the host is the target; a current target body
+            // counts as infinitely far until it is found visible below.
+            float currentDist = t.Target != 0 && Proxies.ContainsKey(t.Target) ? float.MaxValue : hostDist;
             foreach (var proxy in Proxies.Values)
             {
-                // Hidden bodies are never chosen, but a current target that became hidden keeps
-                // its host distance as the comparison.
+                // Hidden bodies are never chosen, and a current target that became hidden loses
+                // to any visible body or a living host.
                 if (!proxy.Root.activeSelf) continue;
                 float dist = Vector3.Distance(at, proxy.Pelvis.transform.position.ToN());
                 if (proxy.Owner == t.Target) currentDist = dist;

@@ -207,6 +207,37 @@ public sealed class SyncTests
     }
 
     [Fact]
+    public void AHostEnemy_GoesAfterTheNearestBody_AndBackToTheHostWhenThatBodyIsHidden()
+    {
+        using var pair = new Pair(modIsClient: false);
+        var hostPelvis = new GameObject("HostPelvis");
+        PlayerStaticReferences.playerHexaPelvisStatic = hostPelvis;
+        var w = pair.Client.Begin(MsgType.EnemySpawnRequest);
+        new EnemySpawnRequestMsg { Prefab = "Brawler", Position = new(0, 0, 10) }.Write(w);
+        pair.Client.SendToHost(true);
+        pair.Until(() => EnemySync.HostEnemyHealth().Any());
+        var enemy = EnemySync.HostEnemyHealth().Single().transform.root.gameObject;
+        var move = enemy.GetComponentInChildren<MovementBasic>();
+
+        // The client stands a metre from the enemy, in the host's scene.
+        for (uint i = 1; i <= 3; i++)
+            PlayerProxies.Push(new PoseMsg { Owner = pair.Client.LocalId, Sequence = i, Time = i * 0.1f, SceneHash = 5, Pose = new PoseData { PelvisPos = new(0, 1, 9), PelvisRot = System.Numerics.Quaternion.Identity } });
+        for (int i = 0; i < 3; i++)
+        {
+            EngineLoop.RunFrame(0.3f);
+            PlayerProxies.Update(0.3f, 5);
+        }
+        Assert.Equal("BMP body of Local2", move.playerPelvisObject.transform.root.name);
+
+        // The client loads another scene: its body is hidden and the enemy comes back for the host.
+        EngineLoop.RunFrame(0.3f);
+        PlayerProxies.Update(0.3f, 6);
+        Assert.Same(hostPelvis, move.playerPelvisObject);
+        PlayerProxies.Clear();
+        UnityEngine.Object.Destroy(enemy);
+    }
+
+    [Fact]
     public void AClientsHand_OnAHostEnemy_IsCarriedByTheHost_AndLetGo()
     {
         using var pair = new Pair(modIsClient: true);

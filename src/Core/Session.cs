@@ -628,8 +628,10 @@ public sealed class Session
         {
             Protocol.WriteHeader(_writer, MsgType.Leave);
             // Best effort on a connection that is about to be closed anyway.
-            foreach (var id in DirectPeers()) SendRaw(id, reliable: true);
+            var direct = DirectPeers();
+            foreach (var id in direct) SendRaw(id, reliable: true);
             ClearPeers(reason);
+            foreach (var id in direct) _transport.Close(id);
         }
         HostId = 0;
         _joinTarget = 0;
