@@ -88,6 +88,7 @@ internal sealed class Pair : IDisposable
     {
         EnemySync.OnSessionEnded();
         ItemSync.OnSessionEnded();
+        PlayerProxies.Clear();
         ModSession.SetValue(null, null);
         SpawnGunManager.spawnableItems = _catalog;
         ItemCatalog.Forget();
@@ -233,7 +234,6 @@ public sealed class SyncTests
         EngineLoop.RunFrame(0.3f);
         PlayerProxies.Update(0.3f, 6);
         Assert.Same(hostPelvis, move.playerPelvisObject);
-        PlayerProxies.Clear();
         UnityEngine.Object.Destroy(enemy);
     }
 
