@@ -86,14 +86,14 @@ internal static class DevAutoTest
         {
             // Enemies are found through their health component, and the transform root is treated
             // as the whole enemy.
-            var root = ((Component)((Component)health).transform.root).gameObject;
+            var root = health.transform.root.gameObject;
             if (!EnemySync.IsPuppet(root) || health.isDead) continue;
             ColliderBridge? head = null;
             foreach (var bridge in root.GetComponentsInChildren<ColliderBridge>())
                 if (bridge.damageRegion == "head") head = bridge;
             if (head == null) continue;
             // Target offset: the pelvis ends up 1.2 m along x and 0.6 m below the enemy's head.
-            var delta = MathUtil.ToN(((Component)head).transform.position) + new System.Numerics.Vector3(1.2f, -0.6f, 0f) - pose.PelvisPos;
+            var delta = MathUtil.ToN(head.transform.position) + new System.Numerics.Vector3(1.2f, -0.6f, 0f) - pose.PelvisPos;
             // Every body point gets the same delta, so the pose keeps its shape and is only moved.
             pose.HeadPos += delta; pose.ChestPos += delta; pose.PelvisPos += delta;
             pose.LeftHandPos += delta; pose.RightHandPos += delta; pose.FeetPos += delta;
@@ -109,14 +109,14 @@ internal static class DevAutoTest
         _nextShot = Time.unscaledTime + 5f;
         foreach (var health in UnityEngine.Object.FindObjectsOfType<StickHealth>())
         {
-            var root = ((Component)((Component)health).transform.root).gameObject;
+            var root = health.transform.root.gameObject;
             if (!EnemySync.IsPuppet(root) || health.isDead) continue;
             ColliderBridge? head = null;
             foreach (var bridge in root.GetComponentsInChildren<ColliderBridge>())
                 if (bridge.damageRegion == "head") head = bridge;
             if (head == null) continue;
-            var t = ((Component)head).transform;
-            MelonLogger.Msg($"[autotest] shooting '{((UnityEngine.Object)root).name}' in the head at {t.position}");
+            var t = head.transform;
+            MelonLogger.Msg($"[autotest] shooting '{root.name}' in the head at {t.position}");
             BulletForce.Current = 20f;
             // The hit normal is the head's forward direction reversed, as if the bullet entered
             // from the front.
@@ -129,7 +129,7 @@ internal static class DevAutoTest
     private static HVRHandGrabber? RightHand()
     {
         foreach (var g in UnityEngine.Object.FindObjectsOfType<HVRHandGrabber>())
-            if (!g.IsLeftHand && ((Behaviour)g).isActiveAndEnabled) return g;
+            if (!g.IsLeftHand && g.isActiveAndEnabled) return g;
         return null;
     }
 
@@ -146,11 +146,11 @@ internal static class DevAutoTest
         {
             case 0:
                 foreach (var gun in UnityEngine.Object.FindObjectsOfType<HVRGunBase>())
-                    if (((UnityEngine.Object)gun).name.StartsWith("9mmPistol")) _testGun = gun;
+                    if (gun.name.StartsWith("9mmPistol")) _testGun = gun;
                 var grabbable = _testGun != null ? _testGun.GetComponentInParent<HVRGrabbable>() : null;
                 if (grabbable == null) { MelonLogger.Msg("[autotest] no pistol on the weapon wall"); _itemStepAt = -1f; return; }
                 bool grabbed = hand.TryGrab(grabbable, true);
-                MelonLogger.Msg($"[autotest] grabbing '{((UnityEngine.Object)grabbable).name}': {grabbed}, holding {(hand.GrabbedTarget != null ? ((UnityEngine.Object)hand.GrabbedTarget).name : "nothing")}");
+                MelonLogger.Msg($"[autotest] grabbing '{grabbable.name}': {grabbed}, holding {(hand.GrabbedTarget != null ? hand.GrabbedTarget.name : "nothing")}");
                 _itemStep = 1;
                 // A longer wait before the first shot lets the grab settle.
                 _itemStepAt = Time.unscaledTime + 3f;
@@ -165,7 +165,7 @@ internal static class DevAutoTest
                 _itemStepAt = Time.unscaledTime + 2f;
                 if (_testGun != null)
                 {
-                    var origin = _testGun.BulletOrigin != null ? _testGun.BulletOrigin : ((Component)_testGun).transform;
+                    var origin = _testGun.BulletOrigin != null ? _testGun.BulletOrigin : _testGun.transform;
                     MelonLogger.Msg("[autotest] firing the pistol");
                     _testGun.FireBullet(origin.forward, -1);
                 }
@@ -188,7 +188,7 @@ internal static class DevAutoTest
         // Set before TryGrab, so a failed grab is logged once and never retried.
         _clientGrabbed = true;
         bool grabbed = hand.TryGrab(copy, true);
-        MelonLogger.Msg($"[autotest] picking up our copy of '{((UnityEngine.Object)copy).name}': {grabbed}");
+        MelonLogger.Msg($"[autotest] picking up our copy of '{copy.name}': {grabbed}");
     }
 
     /// <summary>
@@ -246,18 +246,18 @@ internal static class DevAutoTest
         {
             foreach (var health in UnityEngine.Object.FindObjectsOfType<StickHealth>())
             {
-                var root = ((Component)((Component)health).transform.root).gameObject;
+                var root = health.transform.root.gameObject;
                 if (!EnemySync.IsPuppet(root) || health.isDead) continue;
                 HVRGrabbable? part = null;
                 foreach (var g in root.GetComponentsInChildren<HVRGrabbable>())
-                    if (((UnityEngine.Object)g).name == "UpperChest" || ((UnityEngine.Object)g).name == "Head") part = g;
+                    if (g.name == "UpperChest" || g.name == "Head") part = g;
                 // The hand is looked up for each enemy; if none exists, enemies are skipped and
                 // the grab is tried again next frame.
                 _grabHand = RightHand();
                 if (part == null || _grabHand == null) continue;
                 _grabDone = true;
                 bool grabbed = _grabHand.TryGrab(part, true);
-                MelonLogger.Msg($"[autotest] grabbing host enemy '{((UnityEngine.Object)root).name}' by '{((UnityEngine.Object)part).name}': {grabbed}");
+                MelonLogger.Msg($"[autotest] grabbing host enemy '{root.name}' by '{part.name}': {grabbed}");
                 break;
             }
         }
@@ -278,7 +278,7 @@ internal static class DevAutoTest
         _sliceCountAt = -1f;
         int count = 0;
         foreach (var rb in UnityEngine.Object.FindObjectsOfType<Rigidbody>())
-            if (!rb.isKinematic && ((UnityEngine.Object)rb).name.Contains("Elbow")) count++;
+            if (!rb.isKinematic && rb.name.Contains("Elbow")) count++;
         MelonLogger.Msg($"[autotest] moving 'Elbow' pieces in the level after the slice: {count}");
     }
 
@@ -295,18 +295,18 @@ internal static class DevAutoTest
         if (Time.unscaledTime - _levelAt < 20f) return;
         foreach (var sliceable in UnityEngine.Object.FindObjectsOfType<Il2Cpp.SliceOnInputCustom>())
         {
-            var root = ((Component)((Component)sliceable).transform.root).gameObject;
-            if (!EnemySync.IsHostEnemy(root) || ((UnityEngine.Object)sliceable).name != "Elbow_R") continue;
+            var root = sliceable.transform.root.gameObject;
+            if (!EnemySync.IsHostEnemy(root) || sliceable.name != "Elbow_R") continue;
             if (!sliceable.canSlice) continue;
             // Set before slicing, so a slice that throws is not tried again.
             _sliceDone = true;
-            var hit = ((Component)sliceable).transform;
+            var hit = sliceable.transform;
             // The cut plane passes through the elbow, with the elbow's up axis as its normal.
             var planeTransform = hit;
             // The part count before the slice is logged so it can be compared with the later piece
             // count.
             int before = root.GetComponentsInChildren<Transform>().Length;
-            MelonLogger.Msg($"[autotest] slicing '{((UnityEngine.Object)root).name}' through '{((UnityEngine.Object)hit).name}'");
+            MelonLogger.Msg($"[autotest] slicing '{root.name}' through '{hit.name}'");
             try
             {
                 sliceable.InitiateSlicing(new UnityEngine.Plane(planeTransform.up, planeTransform.position),
@@ -314,7 +314,7 @@ internal static class DevAutoTest
                     new Il2CppReferenceArray<Collider>(0), null, 0.3f, null);
             }
             catch (Exception e) { MelonLogger.Msg("[autotest] slicing failed: " + e.Message); }
-            MelonLogger.Msg($"[autotest] '{((UnityEngine.Object)root).name}' had {before} parts");
+            MelonLogger.Msg($"[autotest] '{root.name}' had {before} parts");
             _sliceCountRoot = root;
             _sliceCountAt = Time.unscaledTime + 3f;
             break;

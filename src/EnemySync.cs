@@ -87,7 +87,7 @@ static class EnemySync
     {
         // Each cosmetic script mixes its own salt into the enemy's seed, so two scripts on one
         // enemy don't draw the same numbers, yet each matches its twin on the other machine.
-        if (Origins.TryGetValue(((Component)c.transform.root).gameObject.GetInstanceID(), out var o))
+        if (Origins.TryGetValue(c.transform.root.gameObject.GetInstanceID(), out var o))
             UnityEngine.Random.InitState(o.Seed ^ salt);
     }
 
@@ -101,7 +101,7 @@ static class EnemySync
         {
             var h = healths[i];
             if (h == null) continue;
-            var root = ((Component)h.transform.root).gameObject;
+            var root = h.transform.root.gameObject;
             if (HostByRoot.ContainsKey(root.GetInstanceID())) continue;
             Register(root, h);
         }
@@ -426,7 +426,7 @@ static class EnemySync
     {
         if (!HostEnemies.TryGetValue(m.NetId, out var e) || e.Health.isDead) return;
         if (DevOptions.Probe) MelonLogger.Msg($"[probe] friend's damage on enemy {m.NetId}: {(Il2CppActiveRagdoll.StickHealth.DamageType)m.DamageType} {m.Amount} at {m.Region}");
-        var bridge = ((Transform?)Paths.Resolve(e.Root.transform, m.BridgePath))?.GetComponent<Il2CppActiveRagdoll.ColliderBridge>();
+        var bridge = Paths.Resolve(e.Root.transform, m.BridgePath)?.GetComponent<Il2CppActiveRagdoll.ColliderBridge>();
         e.Health.ReceivedGeneralDamage(m.Amount, (Il2CppActiveRagdoll.StickHealth.DamageType)m.DamageType, m.Region, bridge);
         // ReceivedGeneralDamage takes no consciousness or throat-slit input, so they're written
         // onto the entry it just queued; the struct is copied, edited and stored back.
@@ -502,7 +502,7 @@ static class EnemySync
     {
         // Skipped while replaying a friend's bullet, since OnClientBullet sends that one itself.
         if (!IsHost || _replaying || Session!.Peers.Count == 0) return;
-        if (!HostByRoot.TryGetValue(((Component)bridge.transform.root).gameObject.GetInstanceID(), out var e) || e.Spawn == null) return;
+        if (!HostByRoot.TryGetValue(bridge.transform.root.gameObject.GetInstanceID(), out var e) || e.Spawn == null) return;
         var t = bridge.transform;
 
         // The kill count comes separately in the wave state.
@@ -526,7 +526,7 @@ static class EnemySync
     public static void AfterHostShot(Il2Cpp.StickGunManager gun)
     {
         if (!IsHost || Session!.Peers.Count == 0 || gun.bulletSpawnTransform == null) return;
-        if (!HostByRoot.TryGetValue(((Component)gun.transform.root).gameObject.GetInstanceID(), out var e) || e.Spawn == null) return;
+        if (!HostByRoot.TryGetValue(gun.transform.root.gameObject.GetInstanceID(), out var e) || e.Spawn == null) return;
         var t = gun.bulletSpawnTransform;
         var w = Session.Begin(MsgType.EnemyShot);
         new EnemyShotMsg
@@ -673,7 +673,7 @@ static class EnemySync
     {
         // Skipped while a remote slice is replayed, or the repeat would be sent back out.
         if (_replayingSlice || Session?.IsConnected != true || !slicer.canSlice) return;
-        var root = ((Component)slicer.transform.root).gameObject;
+        var root = slicer.transform.root.gameObject;
         ushort netId;
         if (IsHost && HostByRoot.TryGetValue(root.GetInstanceID(), out var he) && he.Spawn != null)
             netId = he.NetId;
@@ -751,7 +751,7 @@ static class EnemySync
         if (!IsClient) return;
         var hand = grabber.TryCast<Il2CppHurricaneVR.Framework.Core.Grabbers.HVRHandGrabber>();
         if (hand == null) return;
-        var root = ((Component)grabbable.transform.root).gameObject;
+        var root = grabbable.transform.root.gameObject;
         if (!PuppetByRoot.TryGetValue(root.GetInstanceID(), out var p)) return;
         int idx = hand.IsLeftHand ? 0 : 1;
         var part = grabbable.transform;
@@ -785,7 +785,7 @@ static class EnemySync
         if (hand == null) return;
         int idx = hand.IsLeftHand ? 0 : 1;
         // Only a release of the same enemy this hand was recorded as holding is reported.
-        if (MyGrabs[idx] is not { } g || g.Root != ((Component)grabbable.transform.root).gameObject.GetInstanceID()) return;
+        if (MyGrabs[idx] is not { } g || g.Root != grabbable.transform.root.gameObject.GetInstanceID()) return;
         MyGrabs[idx] = null;
         var w = Session!.Begin(MsgType.EnemyGrab);
         new EnemyGrabMsg { NetId = g.NetId, PartPath = "", LeftHand = idx == 0, Grabbing = false }.Write(w);
@@ -832,7 +832,7 @@ static class EnemySync
         var gripRb = gripGo.AddComponent<UnityEngine.Rigidbody>();
         gripRb.isKinematic = true;
 
-        var joint = ((Component)bone).gameObject.AddComponent<UnityEngine.ConfigurableJoint>();
+        var joint = bone.gameObject.AddComponent<UnityEngine.ConfigurableJoint>();
         joint.autoConfigureConnectedAnchor = false;
         joint.connectedBody = gripRb;
         joint.anchor = m.LocalAnchor.ToU();
@@ -1009,8 +1009,8 @@ static class EnemySync
             if (c == null) continue;
             // Matched by type name, so only the listed kinds are switched off; components that
             // aren't Behaviours can't be disabled and are left alone.
-            if (!PuppetDisables.Contains(((Il2CppSystem.Type)c.GetIl2CppType()).Name)) continue;
-            var b = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)c).TryCast<UnityEngine.Behaviour>();
+            if (!PuppetDisables.Contains(c.GetIl2CppType().Name)) continue;
+            var b = c.TryCast<UnityEngine.Behaviour>();
             if (b != null) b.enabled = false;
         }
         // No forces from us on bodies we aren't simulating.
@@ -1183,7 +1183,7 @@ static class EnemySync
             {
                 var t = p.Bones[i];
                 if (t == null) continue;
-                var go = ((Component)t).gameObject;
+                var go = t.gameObject;
                 // Decapitations and dismemberments happen on the host; everyone else sees them.
                 if (!pose[i].Active)
                 {
@@ -1262,7 +1262,7 @@ static class EnemySync
     {
         // Skipped while replaying host effects, so those aren't sent back as new hits.
         if (!IsClient || _applyingHostFx) return -1;
-        if (!PuppetByRoot.TryGetValue(((Component)bridge.transform.root).gameObject.GetInstanceID(), out var p)) return -1;
+        if (!PuppetByRoot.TryGetValue(bridge.transform.root.gameObject.GetInstanceID(), out var p)) return -1;
         var t = bridge.transform;
         var w = Session!.Begin(MsgType.EnemyBullet);
         new EnemyBulletMsg
@@ -1289,7 +1289,7 @@ static class EnemySync
     public static void AfterPuppetBullet(Il2CppActiveRagdoll.ColliderBridge bridge, int queuedBefore)
     {
         if (queuedBefore < 0) return;
-        if (!PuppetByRoot.TryGetValue(((Component)bridge.transform.root).gameObject.GetInstanceID(), out var p)) return;
+        if (!PuppetByRoot.TryGetValue(bridge.transform.root.gameObject.GetInstanceID(), out var p)) return;
         var list = p.Health?.damageInfoList;
         if (list == null) return;
         while (list.Count > queuedBefore) list.RemoveAt(list.Count - 1);
@@ -1301,7 +1301,7 @@ static class EnemySync
     public static void AfterPuppetCollision(Il2CppActiveRagdoll.ColliderBridge bridge, UnityEngine.Collision collision)
     {
         if (!IsClient || collision is null) return;
-        if (!PuppetByRoot.TryGetValue(((Component)bridge.transform.root).gameObject.GetInstanceID(), out var p)) return;
+        if (!PuppetByRoot.TryGetValue(bridge.transform.root.gameObject.GetInstanceID(), out var p)) return;
 
         // Small pushes are dropped, and each puppet sends at most about 20 a second.
         var impulse = collision.impulse.ToN();
@@ -1311,10 +1311,10 @@ static class EnemySync
         var rb = collision.rigidbody;
         // Puppets touching puppets are left out; the host's own enemies already collide with each
         // other there.
-        if (rb != null && PuppetByRoot.ContainsKey(((Component)rb.transform.root).gameObject.GetInstanceID())) return;
+        if (rb != null && PuppetByRoot.ContainsKey(rb.transform.root.gameObject.GetInstanceID())) return;
 
         // Unity's collision impulse can point either way; make it point into the bone.
-        var bone = ((Component)bridge).transform;
+        var bone = bridge.transform;
         var point = collision.contactCount > 0 ? collision.GetContact(0).point : bone.position;
         // Flipped when it points away from the bone's center, as seen from the contact point.
         if (System.Numerics.Vector3.Dot(impulse, bone.position.ToN() - point.ToN()) < 0) impulse = -impulse;
@@ -1334,7 +1334,7 @@ static class EnemySync
     /// StickHealth's own reaction stays off on puppets, which follow the host's poses instead.
     /// </summary>
     public static bool AllowStickReaction(Il2CppActiveRagdoll.StickHealth stick)
-        => !IsClient || !PuppetByRoot.ContainsKey(((Component)stick.transform.root).gameObject.GetInstanceID());
+        => !IsClient || !PuppetByRoot.ContainsKey(stick.transform.root.gameObject.GetInstanceID());
 
     public static void OnMessage(ulong from, MsgType type, ref PacketReader r)
     {
