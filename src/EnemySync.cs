@@ -253,7 +253,7 @@ static class EnemySync
     static void SendSpawn(HostEnemy e, ulong onlyTo)
     {
         if (e.Spawn == null) return;
-        var w = Session!.Begin(MsgType.FirstGameplay);
+        var w = Session!.Begin(MsgType.EnemySpawn);
         e.Spawn.Write(w);
         Session.SendToClients(true, onlyTo);
 
@@ -1342,7 +1342,7 @@ static class EnemySync
         {
             switch (type)
             {
-                case MsgType.FirstGameplay: if (IsClient) OnSpawn(EnemySpawnMsg.Read(ref r)); break;
+                case MsgType.EnemySpawn: if (IsClient) OnSpawn(EnemySpawnMsg.Read(ref r)); break;
                 case MsgType.EnemyDespawn: if (IsClient) OnDespawn(EnemyDespawnMsg.Read(ref r)); break;
                 case MsgType.EnemyStates: if (IsClient) OnStates(EnemyStatesMsg.Read(ref r)); break;
                 case MsgType.EnemyDied: if (IsClient) OnDied(EnemyDiedMsg.Read(ref r)); break;

@@ -251,7 +251,7 @@ public sealed class SyncTests
         SpawnGunManager.spawnableItems.Add(new SpawnableItemInfo { spawnableType = SpawnableItemInfo.SpawnableType.Enemy, itemPrefab = enemy });
         ItemCatalog.Forget();
 
-        var w = pair.Host.Begin(MsgType.FirstGameplay);
+        var w = pair.Host.Begin(MsgType.EnemySpawn);
         new EnemySpawnMsg { NetId = 7, Template = EnemyTemplate.Prefab, ScenePath = "Grunt", Seed = 5, PrefabKind = 255, Bones = ["UpperChest"] }.Write(w);
         pair.Host.SendToClients(true);
         pair.Until(() => EnemySync.PuppetCount == 1);

@@ -255,8 +255,7 @@ public sealed class Session
             }
         }
 
-        // && binds tighter than or, so only Joining is checked against the hello timer; Host and
-        // Looking greet every tick.
+        // Host, Looking and Joining all wait for the hello timer.
         if (Role is Role.Host or Role.Looking or Role.Joining && now >= _nextHello)
         {
             _nextHello = now + _options.HelloInterval;
@@ -348,8 +347,7 @@ public sealed class Session
     {
         if (!Protocol.TryReadHeader(data, out var version, out var type)) return;
 
-        // 4 is the protocol version this build speaks.
-        if (version != 4)
+        if (version != Protocol.Version)
         {
             // A version we cannot speak: either a different mod build or plain
             // network corruption. Only the host list ever shows it.
@@ -363,7 +361,7 @@ public sealed class Session
         if (_peers.TryGetValue(from, out var peer) && peer.Direct) peer.LastHeard = _now;
 
         // Skips the four-byte header read by TryReadHeader.
-        var r = new PacketReader(data[4..]);
+        var r = new PacketReader(data[Protocol.HeaderSize..]);
         switch (type)
         {
             case MsgType.Hello:
@@ -421,7 +419,7 @@ public sealed class Session
             default:
                 // Gameplay messages are taken only from our host, or, when hosting, from a direct
                 // client.
-                if ((byte)type >= (byte)MsgType.FirstGameplay && (IsFromHost(from) || (Role == Role.Host && peer is { Direct: true })))
+                if (type >= MsgType.FirstGameplay && (IsFromHost(from) || (Role == Role.Host && peer is { Direct: true })))
                     GameMessage?.Invoke(from, type, ref r);
                 break;
         }
@@ -439,7 +437,7 @@ public sealed class Session
                 Name = string.IsNullOrEmpty(hello.Name) ? _transport.GetName(from) : hello.Name,
                 PlayerCount = hello.PlayerCount,
                 MaxPlayers = hello.MaxPlayers,
-                Version = 4,
+                Version = Protocol.Version,
                 LastSeen = _now,
             };
 
@@ -493,7 +491,7 @@ public sealed class Session
         // accept was lost.
         if (!_peers.ContainsKey(from))
         {
-            // The + 1 counts the host, so with MaxPlayers 4 a third client is denied.
+            // The + 1 counts the host, so with MaxPlayers 4 a fourth client is denied.
             if (_peers.Count + 1 >= _options.MaxPlayers)
             {
                 Deny(from, "session is full");
