@@ -120,7 +120,7 @@ internal static class DevAutoTest
             BulletForce.Current = 20f;
             // The hit normal is the head's forward direction reversed, as if the bullet entered
             // from the front.
-            head.HitByBullet(40f, "9mm", t.position, t.forward, MathUtil.ToU(MathUtil.ToN(t.forward) * -1f), 0.5f);
+            head.HitByBullet(40f, "9mm", t.position, t.forward, -t.forward, 0.5f);
             return;
         }
     }

@@ -592,7 +592,7 @@ internal static class ItemSync
             var flags = ItemFlags.None;
             if (s.Grabbable is not null && s.Grabbable.IsHandGrabbed) flags |= ItemFlags.Held;
             else if (s.Body is null || s.Body.isKinematic || s.Body.IsSleeping()
-                     || MathUtil.ToN(s.Body.linearVelocity).Length() < StateInterval) flags |= ItemFlags.Resting;
+                     || MathUtil.ToN(s.Body.linearVelocity).Length() < 0.05f) flags |= ItemFlags.Resting;
             if (DevOptions.Probe && flags != s.LastSentFlags) MelonLogger.Msg($"[probe] our item {s.Id} is now {flags} (socketed={s.Grabbable?.IsSocketed})");
 
             // Moving or held items go out every time; resting ones when their flags change and then
@@ -637,10 +637,10 @@ internal static class ItemSync
         if (Session is null) return;
         // A client hands the leaver's items to the host's id. Only the host runs TakeOver for
         // them.
-        ulong none = Session.Role == Role.Host ? Me : Session.HostId;
-        foreach (uint itemId in Ownership.Reassign(id, none))
+        ulong heir = Session.Role == Role.Host ? Me : Session.HostId;
+        foreach (uint itemId in Ownership.Reassign(id, heir))
         {
-            if (none == Me && Items.TryGetValue(itemId, out var s)) TakeOver(s);
+            if (heir == Me && Items.TryGetValue(itemId, out var s)) TakeOver(s);
         }
     }
 

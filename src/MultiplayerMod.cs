@@ -287,12 +287,12 @@ public sealed class MultiplayerMod : MelonMod {
             Toast("Echo test needs you to be in a level");
             return;
         }
-        // ulong.MaxValue is the echo's own id and is never added to _avatars.
-        try { _echo = new RemoteAvatar("Echo (you)", AvatarColor(), ulong.MaxValue); }
+        // EchoOwner is the echo's own id and is never added to _avatars.
+        try { _echo = new RemoteAvatar("Echo (you)", AvatarColor(), PvpSync.EchoOwner); }
         catch (System.Exception e) { LoggerInstance.Error($"Couldn't create echo avatar: {e}"); Toast("Echo test failed (see log)"); return; }
 
         // line it up in front of the current yaw so it still gets turned around to face you
-        _echoPivot = pose.HeadPos + PoseMath.FlatForward(pose.HeadRot) * 1f;
+        _echoPivot = pose.HeadPos + PoseMath.FlatForward(pose.HeadRot);
         Toast("Echo test on: your copy should copy you, slightly delayed.\nShooting or hitting it hurts you, like hitting a friend would.");
     }
 

@@ -62,7 +62,7 @@ internal sealed class SteamTransport : ITransport
         if (Ready)
             return true;
         // Not loaded yet just means keep polling; only the missing interface is an error.
-        if (Native.GetModuleHandleW("steam_api64.dll") == IntPtr.Zero)
+        if (Native.GetModuleHandleW($"{Native.Lib}.dll") == IntPtr.Zero)
             return false;
 
         _user = Native.SteamAPI_SteamUser_v020();

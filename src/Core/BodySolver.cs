@@ -149,7 +149,7 @@ public sealed class BodySolver
         var aim = Quaternion.Normalize(PoseMath.FromTo(PoseMath.Rotate(rot, s.LocalDir), to - from) * rot);
         // The near end is placed at the start point, so the part's pivot offset is undone in the
         // aimed rotation.
-        return new PartPose(from - PoseMath.Rotate(aim, s.LocalStart) * 1f, aim);
+        return new PartPose(from - PoseMath.Rotate(aim, s.LocalStart), aim);
     }
 
     /// <summary>Where the knee/elbow should be pointing: behind the wrist, or in front of the foot.</summary>
