@@ -60,7 +60,7 @@ internal sealed class BodyTemplate
     /// <summary>
     /// Orders a limb piece's two ends by how near each lies to the other piece of the same limb.
     /// </summary>
-    private static (N.Vector3 A, N.Vector3 B) LowerLimbEnds(string part, string other, bool nearIsFarFromOther, ref CaptureState state)
+    private static (N.Vector3 A, N.Vector3 B) LimbEnds(string part, string other, bool nearIsFarFromOther, ref CaptureState state)
     {
         var (off0, off1) = state.ends[part];
         var joint = Pose(state.limbs[other]).Position;
@@ -116,43 +116,41 @@ internal sealed class BodyTemplate
         state.ends = new Dictionary<string, (N.Vector3, N.Vector3)>();
         foreach (var (name, r) in state.limbs) state.ends[name] = LongAxisEnds(r);
 
-        var t0 = new BodyTemplate();
+        var template = new BodyTemplate();
         var local = new Dictionary<string, (N.Vector3 A, N.Vector3 B)>();
         foreach (var (limb, other) in new[] { ("Shoulder_L", "Elbow_L"), ("Shoulder_R", "Elbow_R"), ("Hip_L", "Knee_L"), ("Hip_R", "Knee_R") })
         {
             // The upper piece's A end is its far end, the shoulder or hip, and the lower piece's A
             // end is the one nearest the upper piece, the elbow or knee.
-            local[limb] = LowerLimbEnds(limb, other, true, ref state);
-            local[other] = LowerLimbEnds(other, limb, false, ref state);
+            local[limb] = LimbEnds(limb, other, true, ref state);
+            local[other] = LimbEnds(other, limb, false, ref state);
         }
         // Hip width and shoulder span are the vectors between the two sides' upper joints, taken
         // from the captured pose.
         var width = JointFromLocal("Hip_R", local["Hip_R"].A, ref state) - JointFromLocal("Hip_L", local["Hip_L"].A, ref state);
         var span = JointFromLocal("Shoulder_R", local["Shoulder_R"].A, ref state) - JointFromLocal("Shoulder_L", local["Shoulder_L"].A, ref state);
 
-        t0.Solver = new BodySolver(pose, width, span);
+        template.Solver = new BodySolver(pose, width, span);
         foreach (var (r, part) in rigid)
         {
-            t0.Add(r, t0.Solver.AddRigid(part, Pose(r)));
+            template.Add(r, template.Solver.AddRigid(part, Pose(r)));
         }
-        foreach (var (limb, other, lower, side) in new[] { ("Shoulder_L", "Elbow_L", false, LimbSide.Left), ("Shoulder_R", "Elbow_R", false, LimbSide.Right),
+        foreach (var (limb, other, leg, side) in new[] { ("Shoulder_L", "Elbow_L", false, LimbSide.Left), ("Shoulder_R", "Elbow_R", false, LimbSide.Right),
                                                            ("Hip_L", "Knee_L", true, LimbSide.Left), ("Hip_R", "Knee_R", true, LimbSide.Right) })
         {
-            var (i0, i1) = t0.Solver.AddLimb(lower, side, Pose(state.limbs[limb]), local[limb].A, local[limb].B,
+            var (i0, i1) = template.Solver.AddLimb(leg, side, Pose(state.limbs[limb]), local[limb].A, local[limb].B,
                                                           Pose(state.limbs[other]), local[other].A, local[other].B);
-            t0.Add(state.limbs[limb], i0);
-            t0.Add(state.limbs[other], i1);
+            template.Add(state.limbs[limb], i0);
+            template.Add(state.limbs[other], i1);
         }
-        MelonLogger.Msg($"Friends will be drawn with the game's player body ({t0.Parts.Count} parts)");
+        MelonLogger.Msg($"Friends will be drawn with the game's player body ({template.Parts.Count} parts)");
 
-        if (DevOptions.Probe) t0.ReportFit(pose, rigid, state.limbs);
+        if (DevOptions.Probe) template.ReportFit(pose, rigid, state.limbs);
         // The renderers are held only for the probe report and are dropped so the template keeps
         // no reference to the live body.
-        t0._sources.Clear();
-        return t0;
+        template._sources.Clear();
+        return template;
     }
-
-    private enum Kind { Skip, Rigid, Limb }
 
     private readonly List<MeshRenderer> _sources = [];
 

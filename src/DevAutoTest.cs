@@ -65,7 +65,6 @@ internal static class DevAutoTest
     private static float _levelAt = -1f;
     private static HVRHandGrabber? _grabHand;
     private static float _sliceCountAt = -1f;
-    private static GameObject? _sliceCountRoot;
     private static bool _clientSliceCounted;
 
     public static void OnScene(string scene)
@@ -301,21 +300,19 @@ internal static class DevAutoTest
             // Set before slicing, so a slice that throws is not tried again.
             _sliceDone = true;
             var hit = sliceable.transform;
-            // The cut plane passes through the elbow, with the elbow's up axis as its normal.
-            var planeTransform = hit;
             // The part count before the slice is logged so it can be compared with the later piece
             // count.
             int before = root.GetComponentsInChildren<Transform>().Length;
             MelonLogger.Msg($"[autotest] slicing '{root.name}' through '{hit.name}'");
             try
             {
-                sliceable.InitiateSlicing(new UnityEngine.Plane(planeTransform.up, planeTransform.position),
-                    planeTransform.position, Vector3.zero, EnemySync.SliceDummy,
+                // The cut plane passes through the elbow, with the elbow's up axis as its normal.
+                sliceable.InitiateSlicing(new UnityEngine.Plane(hit.up, hit.position),
+                    hit.position, Vector3.zero, EnemySync.SliceDummy,
                     new Il2CppReferenceArray<Collider>(0), null, 0.3f, null);
             }
             catch (Exception e) { MelonLogger.Msg("[autotest] slicing failed: " + e.Message); }
             MelonLogger.Msg($"[autotest] '{root.name}' had {before} parts");
-            _sliceCountRoot = root;
             _sliceCountAt = Time.unscaledTime + 3f;
             break;
         }

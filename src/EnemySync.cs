@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BrutalistickMP.Core;
 using MelonLoader;
 using UnityEngine;
-using Frame = BrutalistickMP.Core.BonePoses;
 
 namespace BrutalistickMP;
 
@@ -571,7 +570,7 @@ static class EnemySync
         public GameObject Root = null!;
         public Il2CppActiveRagdoll.StickHealth Health = null!;
         public Transform[] Bones = [];
-        public readonly SnapshotBuffer<BonePose[]> Buffer = new(Frame.Lerp) { InterpolationDelay = 0.12f };
+        public readonly SnapshotBuffer<BonePose[]> Buffer = new(BonePoses.Lerp) { InterpolationDelay = 0.12f };
         public Rigidbody[] Bodies = [];
         /// <summary>Which bones went inactive because of us, so only those get turned back on.</summary>
         public bool[] HiddenByUs = [];
@@ -867,7 +866,7 @@ static class EnemySync
             if (!grab.HasTarget) continue;
             // The grip sits at the friend's hand plus the grab offset turned by the hand's
             // rotation.
-            grab.GripBody!.MovePosition((grab.TargetPos + BrutalistickMP.Core.PoseMath.Rotate(grab.TargetRot, grab.Offset)).ToU());
+            grab.GripBody!.MovePosition((grab.TargetPos + PoseMath.Rotate(grab.TargetRot, grab.Offset)).ToU());
         }
         if (drop != null) foreach (var k in drop) if (Grabs.Remove(k, out var g)) Release(g);
     }
@@ -1360,7 +1359,7 @@ static class EnemySync
                 case MsgType.GrabHands: if (IsHost) OnGrabHands(from, GrabHandsMsg.Read(ref r)); break;
             }
         }
-        catch (BrutalistickMP.Core.ProtocolException) { throw; } // a malformed packet is a lost connection
+        catch (ProtocolException) { throw; } // a malformed packet is a lost connection
         catch (System.Exception ex) { MelonLogger.Error($"Enemy sync: handling {type} failed: {ex}"); }
     }
 

@@ -17,40 +17,39 @@ internal static class PlayerDamage
 
     public static void Apply(Core.PlayerHitKind kind, float damage, Vector3 hitPoint, Vector3 force)
     {
-        var hit = new Core.PlayerHitMsg { Kind = kind, Damage = damage, Point = hitPoint, Force = force };
-        var at = hit.Point.ToU();
+        var at = hitPoint.ToU();
         PlayerDamageBridge best = null;
         float bestDist = float.MaxValue;
         // Only active bridges are found; ones without a health manager are skipped.
         foreach (var bridge in UnityEngine.Object.FindObjectsOfType<PlayerDamageBridge>())
         {
             if (bridge.healthManager == null) continue;
-            float d = Vector3.Distance(bridge.transform.position.ToN(), hit.Point);
+            float d = Vector3.Distance(bridge.transform.position.ToN(), hitPoint);
             if (d < bestDist) { bestDist = d; best = bridge; }
         }
         // No bridge, or a player already dead, drops the hit.
         if (best == null || best.healthManager.hasPlayerDied) return;
 
-        switch (hit.Kind)
+        switch (kind)
         {
             case Core.PlayerHitKind.Melee:
                 // Melee goes through the bullet path, pointing against the blow; a near-zero force
                 // points up instead.
-                var into = hit.Force.Length() > 0.01f ? -Vector3.Normalize(hit.Force) : Vector3.UnitY;
-                best.healthManager.HitByBullet(at, into.ToU(), hit.Damage);
+                var into = force.Length() > 0.01f ? -Vector3.Normalize(force) : Vector3.UnitY;
+                best.healthManager.HitByBullet(at, into.ToU(), damage);
                 break;
             case Core.PlayerHitKind.ZombieHit:
                 // Made once and kept across loads as the hit's origin for the game.
                 if (_hitSource is null) _hitSource = new GameObject("BMP hit source");
                 UnityEngine.Object.DontDestroyOnLoad(_hitSource);
                 // a position behind the blow, so the game sees where the hit came from
-                var fromDir = hit.Force.Length() > 0.01f ? Vector3.Normalize(hit.Force) : Vector3.UnitZ;
+                var fromDir = force.Length() > 0.01f ? Vector3.Normalize(force) : Vector3.UnitZ;
                 // One metre back from the hit point along the push.
-                _hitSource.transform.position = (hit.Point - fromDir).ToU();
-                best.HitByZombie(at, hit.Damage, _hitSource.transform, hit.Force.Length());
+                _hitSource.transform.position = (hitPoint - fromDir).ToU();
+                best.HitByZombie(at, damage, _hitSource.transform, force.Length());
                 break;
             case Core.PlayerHitKind.ZombieBite:
-                best.BittenByZombie(hit.Damage);
+                best.BittenByZombie(damage);
                 break;
         }
     }

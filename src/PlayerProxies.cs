@@ -2,7 +2,7 @@ using System.Numerics;
 using Il2Cpp;
 using MelonLoader;
 using UnityEngine;
-using U = UnityEngine.Object;
+using Object = UnityEngine.Object;
 using Vector3 = System.Numerics.Vector3;
 using Quaternion = System.Numerics.Quaternion;
 using static BrutalistickMP.PlayerRig;
@@ -82,7 +82,7 @@ internal static class PlayerProxies
         if (!Proxies.Remove(owner, out var proxy)) return;
         foreach (var part in new[] { proxy.Head, proxy.Chest, proxy.Pelvis })
             PartOwner.Remove(part.GetInstanceID());
-        if (IsAlive(proxy.Root)) U.Destroy(proxy.Root);
+        if (IsAlive(proxy.Root)) Object.Destroy(proxy.Root);
     }
 
     public static void Clear()
@@ -263,8 +263,8 @@ internal static class PlayerProxies
     // ----- body part hits
 
     /// <summary>
-    /// The bridge reports bullet and zombie hits for our proxy parts too. Reroute those to the owner and
-    /// stop; the host's real parts pass through untouched.
+    /// The bridge reports bullet hits for our proxy parts too. Those are stopped here; the host's
+    /// real parts pass through untouched.
     /// </summary>
     public static bool OnBridgeBullet(PlayerDamageBridge bridge)
         => !PartOwner.ContainsKey(bridge.gameObject.GetInstanceID());
@@ -338,7 +338,7 @@ internal static class PlayerProxies
     {
         var root = new GameObject("BMP body of " + name);
         // Bodies outlive scene loads; OnSceneLoaded repoints their bridges.
-        U.DontDestroyOnLoad(root);
+        Object.DontDestroyOnLoad(root);
         int playerLayer = LayerMask.NameToLayer("Player");
         int bodyLayer = LayerMask.NameToLayer("PlayerBody");
         // May be null before any health manager exists; OnSceneLoaded sets it later.
@@ -398,7 +398,7 @@ internal static class PlayerProxies
     private static PlayerHealthManager HostHealth()
     {
         // Takes the first found, inactive ones included; null when there is none.
-        var all = U.FindObjectsOfType<PlayerHealthManager>(true);
+        var all = Object.FindObjectsOfType<PlayerHealthManager>(true);
         return all.Length > 0 ? all[0] : null;
     }
 }

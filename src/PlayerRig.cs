@@ -2,7 +2,7 @@ using System.Numerics;
 using Il2Cpp;
 using Il2CppHexabodyVR.PlayerController;
 using UnityEngine;
-using U = UnityEngine.Object;
+using Object = UnityEngine.Object;
 using Vector3 = System.Numerics.Vector3;
 using Quaternion = System.Numerics.Quaternion;
 
@@ -144,7 +144,7 @@ internal static class PlayerRig
 
         // there can be several; prefer the one active in the scene
         HexaBodyPlayer4 inactive = null;
-        foreach (var p in U.FindObjectsOfType<HexaBodyPlayer4>(true))
+        foreach (var p in Object.FindObjectsOfType<HexaBodyPlayer4>(true))
         {
             if (!IsAlive(p)) continue;
             if (p.gameObject.activeInHierarchy) { _player = p; break; }
@@ -163,5 +163,5 @@ internal static class PlayerRig
     }
 
     // a null, collected or destroyed object counts as dead
-    public static bool IsAlive(U obj) => obj != null && !obj.WasCollected && obj;
+    public static bool IsAlive(Object obj) => obj != null && !obj.WasCollected && obj;
 }

@@ -77,8 +77,8 @@ namespace BrutalistickMP
         /// How many times each of our rigidbodies is inside each player's
         /// hitboxes, together with when that count last fell to zero.
         /// </summary>
-        private static readonly Dictionary<ValueTuple<int, ulong>, ValueTuple<int, float>> Contacts
-            = new Dictionary<ValueTuple<int, ulong>, ValueTuple<int, float>>();
+        private static readonly Dictionary<(int Body, ulong Owner), (int Inside, float EmptiedAt)> Contacts
+            = new Dictionary<(int Body, ulong Owner), (int Inside, float EmptiedAt)>();
 
         private static Session Session => MultiplayerMod.Session;
 
@@ -216,13 +216,13 @@ namespace BrutalistickMP
 
             var overlap = (rb.GetInstanceID(), target.Owner);
             Contacts.TryGetValue(overlap, out var state);
-            bool enter = state.Item1 == 0 && Time.unscaledTime - state.Item2 > ReentryTime;
-            Contacts[overlap] = (state.Item1 + 1, state.Item2);
+            bool enter = state.Inside == 0 && Time.unscaledTime - state.EmptiedAt > ReentryTime;
+            Contacts[overlap] = (state.Inside + 1, state.EmptiedAt);
 
             // A touch counts only on a fresh entry, and only while the body
             // is moving into the avatar.
             if (!enter) return;
-            var contact = (part.transform.position.ToN() - rb.position.ToN());
+            var contact = part.transform.position.ToN() - rb.position.ToN();
             if (System.Numerics.Vector3.Dot(rb.linearVelocity.ToN(), contact) <= 0) return;
 
             float speed = rb.linearVelocity.ToN().Length();
@@ -275,8 +275,8 @@ namespace BrutalistickMP
             var overlap = (rb.GetInstanceID(), target.Owner);
             if (!Contacts.TryGetValue(overlap, out var state)) return;
 
-            int count = state.Item1 - 1;
-            Contacts[overlap] = count <= 0 ? (0, Time.unscaledTime) : (count, state.Item2);
+            int count = state.Inside - 1;
+            Contacts[overlap] = count <= 0 ? (0, Time.unscaledTime) : (count, state.EmptiedAt);
         }
 
         /// <summary>

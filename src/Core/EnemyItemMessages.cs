@@ -140,7 +140,7 @@ public struct EnemyShotMsg
 {
     public ushort NetId;
     public Vector3 Position;
-    public System.Numerics.Quaternion Rotation;
+    public Quaternion Rotation;
     public Vector3 Velocity;
 
     public void Write(PacketWriter w)
@@ -191,7 +191,7 @@ public sealed class ItemSpawnMsg
     /// </summary>
     public string Key = "";
     public Vector3 Position;
-    public System.Numerics.Quaternion Rotation;
+    public Quaternion Rotation;
 
     public void Write(PacketWriter w)
     {

@@ -1,5 +1,3 @@
-using BrutalistickMP.Core;
-
 namespace BrutalistickMP.Core;
 
 /// <summary>

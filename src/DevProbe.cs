@@ -175,7 +175,7 @@ internal static class DevProbe
             int skinned = rig.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length;
             Log($"  rig '{rig.name}' has {rig.GetComponentsInChildren<Renderer>(true).Length} renderers ({skinned} skinned)");
             // Count renderers per branch instead of listing each one.
-            var undershot = new Dictionary<string, (int, int)>();
+            var branches = new Dictionary<string, (int Total, int Shown)>();
             foreach (var r in rig.GetComponentsInChildren<Renderer>(true))
             {
                 string[] parts = Path(r.transform).Split('/');
@@ -186,15 +186,15 @@ internal static class DevProbe
                 string key = string.Join("/", parts.Take(Math.Min(4, parts.Length - 1)));
                 // When the key is missing, c is (0, 0), so the first renderer of a branch starts
                 // the count at 1.
-                undershot.TryGetValue(key, out var c);
-                undershot[key] = (c.Item1 + 1, c.Item2 + (r.enabled && r.gameObject.activeInHierarchy ? 1 : 0));
+                branches.TryGetValue(key, out var c);
+                branches[key] = (c.Total + 1, c.Shown + (r.enabled && r.gameObject.activeInHierarchy ? 1 : 0));
                 if (r.TryCast<SkinnedMeshRenderer>() is { } sm)
                 {
                     Log($"  skinned '{Path(r.transform)}' shown={r.enabled && r.gameObject.activeInHierarchy} " +
                         $"mesh={sm.sharedMesh?.name} bones={sm.bones?.Length} rootBone={(sm.rootBone != null ? Path(sm.rootBone) : "-")}");
                 }
             }
-            foreach (var (branch, (total, shown)) in undershot) Log($"  renderers under '{branch}': {total} ({shown} shown)");
+            foreach (var (branch, (total, shown)) in branches) Log($"  renderers under '{branch}': {total} ({shown} shown)");
 
             var listing = new StringBuilder("visible body parts:\n");
             // Passing false skips renderers on inactive objects. The enabled check below also
